@@ -1,0 +1,7 @@
+namespace Autodesk.AutoCAD.Internal
+{
+    static class BuildInfo
+    {
+        public const string DllName_AcDb = "acdb26.dll";
+    }
+}

@@ -1,0 +1,10 @@
+namespace Autodesk.AutoCAD.AcSeamless
+{
+    [System.Serializable]
+    public enum ItemTypes
+    {
+        WPF,
+        MFC,
+        WinForms,
+    }
+}

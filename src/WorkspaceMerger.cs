@@ -1,0 +1,151 @@
+using System;
+using Autodesk.AutoCAD.Customization;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.AcSeamless
+{
+    public enum CUIXMergeResult
+    {
+        OK = 0,
+        SKIPPED = 1,
+        ERROR = 2,
+    }
+
+    class WorkspaceMerger
+    {
+        private CustomizationSection CUISource;
+        private CustomizationSection CUITarget;
+
+        public WorkspaceMerger()
+        {
+        }
+
+        public CUIXMergeResult MergeCUIX(string srcFile, string dstFile, int updateVersion)
+        {
+            try
+            {
+                this.CUISource = new CustomizationSection(srcFile);
+                this.CUITarget = new CustomizationSection(dstFile);
+                if (CUISource == null || CUITarget == null)
+                {
+                    return CUIXMergeResult.SKIPPED;
+                }
+
+                if (MergeWorkspaceRibbonRoot(updateVersion))
+                {
+                    return this.CUITarget.Save() ? CUIXMergeResult.OK : CUIXMergeResult.ERROR;
+                }
+
+                return CUIXMergeResult.ERROR;
+            }
+            catch (System.Exception e)
+            {
+                Logger.Log(1, e.Message);
+                return CUIXMergeResult.ERROR;
+            }            
+        }
+
+        private bool MergeWorkspaceRibbonRoot(int updateVersion)
+        {
+            bool success = true;
+            if (CUISource.Workspaces != null)
+            {
+                foreach (Workspace wsItem in CUISource.Workspaces)
+                {
+#pragma warning disable CS8602 // Dereference of a possibly null reference.
+                    if (wsItem.Revision.UpdateVersion == updateVersion)
+#pragma warning restore CS8602 // Dereference of a possibly null reference.
+                    {
+                        Workspace tgtWS = this.CUITarget.getWorkspace(wsItem.Name);
+                        if (tgtWS != null)
+                        {
+                            success &= MergeWorkspace(wsItem, tgtWS, updateVersion);
+                        }
+                        else
+                        {
+                            Logger.Log(2, string.Format("WS Merge - Workspace {0} not found in target.", wsItem.Name));
+                        }
+                    }
+                }
+            }
+            return success;
+        }
+
+        private bool MergeWorkspace(Workspace source, Workspace target, int updateVersion)
+        {
+            if (source.WorkspaceRibbonRoot != null && source.WorkspaceRibbonRoot.WorkspaceTabs != null)
+            {
+                foreach (WSRibbonTabSourceReference wsTab in source.WorkspaceRibbonRoot.WorkspaceTabs)
+                {
+                    if (wsTab.Revision != null && wsTab.Revision.UpdateVersion == updateVersion && wsTab.Panels != null)
+                    {
+                        WSRibbonTabSourceReference? wsTabTgt = null;
+                        if (this.CUISource.UIDTable.Contains(wsTab.TabId) && this.CUITarget.UIDTable.Contains(wsTab.TabId))
+                        {
+                            foreach (WSRibbonTabSourceReference item in target.WorkspaceRibbonRoot.WorkspaceTabs)
+                            {
+#pragma warning disable CS8602 // Dereference of a possibly null reference.
+                                if (wsTab.TabId.Equals(item.TabId))
+#pragma warning restore CS8602 // Dereference of a possibly null reference.
+                                {
+                                    wsTabTgt = item;
+                                    break;
+                                }
+                            }
+                        }
+
+                        if (wsTabTgt == null)
+                        {
+                            wsTabTgt = new WSRibbonTabSourceReference(source.WorkspaceRibbonRoot);
+                            wsTabTgt.CopyFrom(wsTab);
+                            wsTabTgt.ElementID = wsTab.ElementID;
+                            wsTabTgt.Show = false;
+                        }
+
+                        foreach (WSRibbonPanelSourceReference panelItem in wsTab.Panels)
+                        {
+                            if (panelItem.Revision != null && panelItem.Revision.UpdateVersion == updateVersion)
+                            {
+                                if (this.CUISource.UIDTable.Contains(panelItem.PanelId) && this.CUITarget.UIDTable.Contains(panelItem.PanelId))
+                                {
+                                    var newPanel = panelItem.Clone();
+                                    if (this.CUITarget.UIDTable.Contains(panelItem.ElementID))
+                                    {
+                                        Logger.Log(2, string.Format("WS Merge - Panel ID {0} already exists!", panelItem.ElementID));
+                                    }
+                                    wsTabTgt.Panels.Add(newPanel);
+#pragma warning disable CS8602 // Dereference of a possibly null reference.
+                                    if (!this.CUITarget.UIDTable.Contains(panelItem.ElementID))
+                                    {
+#pragma warning restore CS8602 // Dereference of a possibly null reference.
+                                        newPanel.ElementID = panelItem.ElementID;
+                                    }
+                                    Logger.Log(2, string.Format("WS Merge - Panel {0} added to {1}.", panelItem.PanelId, wsTab.ElementID));
+                                    this.UpdateParentRevision(newPanel, updateVersion);
+                                }
+                                else
+                                {
+                                    Logger.Log(2, string.Format("WS Merge - Panel ID {0} not found.", panelItem.PanelId));
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            return true;
+        }
+
+
+
+        private void UpdateParentRevision(CustomizationElement elem, int updateVersion)
+        {
+            if (elem != null)
+            {
+#pragma warning disable CS8602 // Dereference of a possibly null reference.
+                elem.Revision.SerializedUpdateVersion = updateVersion;
+#pragma warning restore CS8602 // Dereference of a possibly null reference.
+                this.UpdateParentRevision(elem.Parent as CustomizationElement, updateVersion);
+            }
+        }
+    }
+}

@@ -8,6 +8,10 @@ namespace Autodesk.AutoCAD.AcSeamless
     {
         public static StringBuilder StringBuilderInst { get; set; }
 
+        public static class Level { public const int Always = 0, Info = 1, Verbose = 2, Debug = 3; }
+
+        public static void Log(Autodesk.AutoCAD.Internal.LogLevel level, string s) => Log(3, s);
+
         public static void Log(int indentLevel, string s)
         {
             if (StringBuilderInst == null)

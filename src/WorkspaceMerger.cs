@@ -9,6 +9,8 @@ namespace Autodesk.AutoCAD.AcSeamless
         OK = 0,
         SKIPPED = 1,
         ERROR = 2,
+        SUCCESS = OK,
+        FAILURE = ERROR,
     }
 
     class WorkspaceMerger

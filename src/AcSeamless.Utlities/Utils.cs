@@ -183,7 +183,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             return false;
         }
 
-        public static RegistryKey OpenRegistry(string keyPath, bool forWrite, bool isHKLM = false)
+        public static RegistryKey OpenRegistry(string keyPath, bool forWrite = false, bool isHKLM = false)
         {
             if (string.IsNullOrEmpty(keyPath))
             {
@@ -220,7 +220,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             public string AutoCADProdID { get; set; }
         }
 
-        public static RegistryKeyParts? SplitProductRegistryKey(string key)
+        public static RegistryKeyParts? SplitProductRegistryKey(string key = null)
         {
             var regKey = string.IsNullOrEmpty(key) ? HostApplicationServices.Current.UserRegistryProductRootKey : key;
             if (!string.IsNullOrEmpty(regKey) && System.Text.RegularExpressions.Regex.Match(regKey, @"(?<Root>.+)\\(?<ProdID>[\w\-]+)(:(?<Lang>\d+))*", System.Text.RegularExpressions.RegexOptions.RightToLeft) is System.Text.RegularExpressions.Match match && match.Success)

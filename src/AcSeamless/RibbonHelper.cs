@@ -66,7 +66,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             return null;
         }
 
-        public static List<CustomizationElement> RecurseCUIElements(CustomizationSection cui, Func<CustomizationElement, bool> func, bool stopRecurseWhenTrue)
+        public static List<CustomizationElement> RecurseCUIElements(CustomizationSection cui, Func<CustomizationElement, bool> func, bool stopRecurseWhenTrue = false)
         {
             var updatedElements = new List<CustomizationElement>();
 

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using static Autodesk.AutoCAD.AcSeamless.CUIMerger;
+using static Autodesk.AutoCAD.AcSeamless.RibbonMerger;
 
 namespace Autodesk.AutoCAD.AcSeamless
 {

@@ -129,7 +129,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             Autodesk.Internal.Windows.HighlightMode mode = Highlighter.GetHighlightModeFromReason(isActive, hi.Reason);
 
-            if (hi.ItemType == ItemTypes.RibbonSymbol_Item)
+            if (hi.ItemType == ItemTypes.WPF)
             {
                 Type ribItemType = null;
                 try

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Autodesk.AutoCAD.Customization;
-using static IOUtils;
 
 namespace Autodesk.AutoCAD.AcSeamless
 {

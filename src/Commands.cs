@@ -9,5 +9,11 @@ namespace Autodesk.AutoCAD.AcSeamless
         public const string ShowNewPrompt = "Highlight new features";
         public const string ShowNewOptionOn = "Yes";
         public const string ShowNewOptionOff = "No";
+
+        [CommandMethod("SHOWNEW")]
+        public void ShowNew()
+        {
+            Highlight.ShowNew();
+        }
     }
 }

@@ -358,6 +358,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             
             if (admigratorProcess.Start())
             {
+                admigratorProcess.BeginErrorReadLine();
                 admigratorProcess.WaitForExit();
             }
             else

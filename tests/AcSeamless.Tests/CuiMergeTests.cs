@@ -1,10 +1,9 @@
 using System.IO;
 using System.Linq;
-using Autodesk.AutoCAD.AcSeamless;
 using Autodesk.AutoCAD.Customization;
 using Xunit;
 
-namespace AcSeamless.Tests
+namespace Autodesk.AutoCAD.AcSeamless.Tests
 {
     public class CuiMergeTests
     {

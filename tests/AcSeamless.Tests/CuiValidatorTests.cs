@@ -1,8 +1,7 @@
 using System.IO;
-using Autodesk.AutoCAD.AcSeamless;
 using Xunit;
 
-namespace AcSeamless.Tests
+namespace Autodesk.AutoCAD.AcSeamless.Tests
 {
     public class CuiValidatorTests
     {

@@ -1,11 +1,10 @@
 using System.IO;
 using System.Linq;
-using Autodesk.AutoCAD.AcSeamless;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace AcSeamless.Tests
+namespace Autodesk.AutoCAD.AcSeamless.Tests
 {
     public class SeamlessTasksTests
     {

@@ -17,17 +17,19 @@ namespace Autodesk.AutoCAD.AcSeamless
     {
         private CustomizationSection CUISource;
         private CustomizationSection CUITarget;
+        private string UpdateSource;
 
         public WorkspaceMerger()
         {
         }
 
-        public CUIXMergeResult MergeCUIX(string srcFile, string dstFile, int updateVersion)
+        public CUIXMergeResult MergeCUIX(string srcFile, string dstFile, int updateVersion, string updateSource)
         {
             try
             {
                 this.CUISource = new CustomizationSection(srcFile);
                 this.CUITarget = new CustomizationSection(dstFile);
+                this.UpdateSource = updateSource;
                 if (CUISource == null || CUITarget == null)
                 {
                     return CUIXMergeResult.SKIPPED;
@@ -145,6 +147,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
 #pragma warning disable CS8602 // Dereference of a possibly null reference.
                 elem.Revision.SerializedUpdateVersion = updateVersion;
+                elem.Revision.SerializedUpdateSource = this.UpdateSource;
 #pragma warning restore CS8602 // Dereference of a possibly null reference.
                 this.UpdateParentRevision(elem.Parent as CustomizationElement, updateVersion);
             }

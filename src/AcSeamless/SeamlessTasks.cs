@@ -333,7 +333,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             if (result != CUIXMergeResult.ERROR)
             {
                 WorkspaceMerger wm = new WorkspaceMerger();
-                result = wm.MergeCUIX(SourceFile, TargetFile, UpdateVersion);
+                result = wm.MergeCUIX(SourceFile, TargetFile, UpdateVersion, SourceTaskFile);
             }
             return result;
         }
@@ -411,7 +411,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     Logger.Log(2, $"Workspace Merge Started({sourceCUIX} -> {targetCUIX})");
                     WorkspaceMerger wm = new WorkspaceMerger();
-                    result &= wm.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion);
+                    result &= wm.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion, SourceTaskFile);
                 }
 
                 {

@@ -66,6 +66,8 @@ namespace Autodesk.AutoCAD.AcSeamless.Tests
             Assert.Equal(0, panels["P_DRAW"].Revision.UpdateVersion);
             Assert.Null(panels["P_DRAW"].Revision.UpdateSource);
             Assert.Equal(new[] { "PR_DRAW" }, Ids(cui.MenuGroup.RibbonRoot.RibbonTabSources["T_HOME"].Items));
+            var tab = (WSRibbonTabSourceReference)cui.getWorkspace("Drafting").WorkspaceRibbonRoot.WorkspaceTabs[0];
+            Assert.Equal(new[] { "P_DRAW" }, tab.Panels.Cast<WSRibbonPanelSourceReference>().Select(p => p.PanelId));
             Assert.Equal(1, panels["P_MINE"].Revision.UserVersion);
             Assert.False(new CUIUnmerger().RunUnmerge(user, 0, "acad.task"));
         }

@@ -71,9 +71,12 @@ namespace Autodesk.AutoCAD.AcSeamless.Tests
 
             Start();
 
-            var panels = new CustomizationSection("support/acad.cuix").MenuGroup.RibbonRoot.RibbonPanelSources;
+            var cui = new CustomizationSection("support/acad.cuix");
+            var panels = cui.MenuGroup.RibbonRoot.RibbonPanelSources;
             Assert.Null(panels["P_NEW"]);
             Assert.Null(panels["P_DRAW"].Items["R_DRAW2"]);
+            var tab = (WSRibbonTabSourceReference)cui.getWorkspace("Drafting").WorkspaceRibbonRoot.WorkspaceTabs[0];
+            Assert.Equal(new[] { "WSP_DRAW" }, tab.Panels.Cast<WSRibbonPanelSourceReference>().Select(p => p.ElementID));
             Assert.False(File.Exists("acad.task"));
             Assert.Equal("1", Value("PreviousRevision"));
             Assert.Equal("0", Value("CurrentRevision"));

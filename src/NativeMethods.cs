@@ -6,7 +6,7 @@ namespace Autodesk.AutoCAD.AcSeamless.NativeMethods
     static class UserData
     {
         [DllImport("userdata.dll", EntryPoint = "?acudGetCurrentProduct@@YAIPEA_WK_N@Z", CallingConvention = CallingConvention.StdCall)]
-        private static extern uint acudGetCurrentProduct([MarshalAs(UnmanagedType.LPWStr)] StringBuilder sb, int size);
+        private static extern uint acudGetCurrentProduct([MarshalAs(UnmanagedType.LPWStr)] StringBuilder sb, int size, [MarshalAs(UnmanagedType.I1)] bool flag);
 
 
         [DllImport("userdata.dll", EntryPoint = "?acudIsSecondaryInstall@@YA_NXZ", CallingConvention = CallingConvention.StdCall)]
@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.AcSeamless.NativeMethods
         public static string GetProductName()
         {
             StringBuilder sbProd = new StringBuilder(100);
-            acudGetCurrentProduct(sbProd, 100);
+            acudGetCurrentProduct(sbProd, 100, false);
             return sbProd.ToString();
         }
     }

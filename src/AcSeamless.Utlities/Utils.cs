@@ -49,7 +49,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             string curProdReg = HostApplicationServices.Current.UserRegistryProductRootKey;
             string defProfileName = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CPROFILE") as string;
             string regPath = string.Format(@"{0}\Profiles\{1}\General Configuration", (object)curProdReg, (object)defProfileName);
-            RegistryKey keyDefProfileCustomization = Registry.CurrentUser.OpenSubKey(regPath);
+            using RegistryKey keyDefProfileCustomization = Registry.CurrentUser.OpenSubKey(regPath);
             if (keyDefProfileCustomization != null)
             {
                 string cuixPath = keyDefProfileCustomization.GetValue("MenuFile") as string;
@@ -140,9 +140,9 @@ namespace Autodesk.AutoCAD.AcSeamless
             bool eof;
             do
             {
-                var len1 = fs1.Read(buffer1, 0, 8);
-                var len2 = fs2.Read(buffer2, 0, 8);
-                if (BitConverter.ToInt64(buffer1, 0) != BitConverter.ToInt64(buffer2, 0))
+                var len1 = fs1.ReadAtLeast(buffer1, 8, false);
+                var len2 = fs2.ReadAtLeast(buffer2, 8, false);
+                if (len1 != len2 || BitConverter.ToInt64(buffer1, 0) != BitConverter.ToInt64(buffer2, 0))
                 {
                     return false;
                 }

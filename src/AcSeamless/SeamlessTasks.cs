@@ -37,7 +37,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         XmlSerializer xs = new XmlSerializer(typeof(SeamlessTasks));
                         var result = xs.Deserialize(fs) as SeamlessTasks;
-                        foreach (var r in result.Tasks)
+                        foreach (var r in result.Tasks ??= new SeamlessTask[0])
                         {
                             r.TaskFileName = Path.GetFileNameWithoutExtension(filePath);
                         }
@@ -343,7 +343,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             bool isSuccess = true;
 
             string admigratorExe = Path.Combine(Utils.GetApplicationFolder(), "AdMigrator.exe");
-            Process admigratorProcess = new Process() { StartInfo = new ProcessStartInfo(admigratorExe, $"/s /inplace /source \"{sourceCUIX}\" /target \"{targetCUIX}\"") };
+            using Process admigratorProcess = new Process() { StartInfo = new ProcessStartInfo(admigratorExe, $"/s /inplace /source \"{sourceCUIX}\" /target \"{targetCUIX}\"") };
             Logger.Log(3, admigratorExe + " " + admigratorProcess.StartInfo.Arguments);
 
             admigratorProcess.StartInfo.UseShellExecute = false;
@@ -550,7 +550,7 @@ namespace Autodesk.AutoCAD.AcSeamless
     {
         public override bool Run(object settings)
         {
-            return base.Run(new LINFileMigrator(), "*.lin");
+            using (var migrator = new LINFileMigrator()) return base.Run(migrator, "*.lin");
         }
     }
 
@@ -559,7 +559,7 @@ namespace Autodesk.AutoCAD.AcSeamless
     {
         public override bool Run(object settings)
         {
-            return base.Run(new PGPFileMigrator(), "*.pgp");
+            using (var migrator = new PGPFileMigrator()) return base.Run(migrator, "*.pgp");
         }
     }
 
@@ -568,7 +568,7 @@ namespace Autodesk.AutoCAD.AcSeamless
     {
         public override bool Run(object settings)
         {
-            return base.Run(new PATFileMigrator(), "*.pat");
+            using (var migrator = new PATFileMigrator()) return base.Run(migrator, "*.pat");
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         try
                         {
-                            if (File.Exists(localTaskFile))
+                            if (File.Exists(localTaskFile) && localTask != null)
                             {
                                 File.SetAttributes(localTaskFile, FileAttributes.Normal);
                                 List<SeamlessTask> union = new List<SeamlessTask>(localTask.Tasks);
@@ -152,7 +152,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 if (Updates.CurrentProductUpdateState != null)
                 {
-                    var baseState = Updates.BaseProductUpdateState.Value;
+                    var baseState = Updates.BaseProductUpdateState;
                     if (!(baseState.Equals(Updates.CurrentProductUpdateState.Value)))
                     {
                         Run(Updates.CurrentProductUpdateState.Value, (NativeMethods.UserData.GetProductName()?.ToLower() ?? "acad") + ".task");

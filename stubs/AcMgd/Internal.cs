@@ -60,8 +60,13 @@ namespace Autodesk.AutoCAD.CustomMigrator
         public static string GetProductLanguageFolder() => new CultureInfo(SystemObjects.DynamicLinker.ProductLcid).Name;
     }
 
-    public abstract class FileMigrator
+    public abstract class FileMigrator : IDisposable
     {
+        // The merge holds no file between calls: nothing to release.
+        public void Dispose()
+        {
+        }
+
         // Merges by definition name: the user's file stays as it is and the new file's other definitions
         // are added; the result is written to newFile.
         public List<string> MigrateFile(string userFile, string newFile)

@@ -82,6 +82,20 @@ namespace Autodesk.AutoCAD.AcSeamless.Tests
             Assert.Equal("0", Value("CurrentRevision"));
         }
 
+        [Fact]
+        public void VerticalProductRunsItsOwnTasksWhenTheBaseProductIsNotInstalled()
+        {
+            var session = Session(s => s.Replace("ACAD-9101", "ACAD-9104").Replace("\"Product\": \"ACAD\"", "\"Product\": \"ARCH\""), r => r.Replace("ACAD-9101", "ACAD-9104"));
+            File.Copy(Path.Combine(session, "Update", "acad.task"), Path.Combine(session, "Update", "arch.task"));
+            File.Copy(Path.Combine(session, "Update", "en-US", "Support", "acad.cuix"), Path.Combine(session, "Update", "en-US", "Support", "arch.cuix"));
+            Host.Open(session);
+
+            Start();
+
+            Assert.Equal(new[] { "2026.1.CUI", "2026.1.PGP" }, SeamlessTasks.Parse("arch.task").Tasks.Select(t => t.ID));
+            Assert.NotNull(new CustomizationSection("support/acad.cuix").MenuGroup.RibbonRoot.RibbonPanelSources["P_NEW"]);
+        }
+
         [Theory]
         [InlineData(1, false, 1u, 1u, true, false)] // first run: the installed level is the user's
         [InlineData(5, true, 1u, 1u, false, false)] // secondary install: no merge

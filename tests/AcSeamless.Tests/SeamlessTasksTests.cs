@@ -30,6 +30,8 @@ namespace Autodesk.AutoCAD.AcSeamless.Tests
             var diff = SeamlessTasks.GetDiff(global, local);
             Assert.Equal("2026.1.CUI", Assert.Single(diff.Tasks).ID);
             Assert.Same(global, SeamlessTasks.GetDiff(global, null));
+            // A task file without tasks reads as an empty list: every task of the update is new.
+            Assert.Equal(2, SeamlessTasks.GetDiff(global, SeamlessTasks.Parse(TaskFile(folder, "empty.task"))).Tasks.Length);
         }
     }
 }

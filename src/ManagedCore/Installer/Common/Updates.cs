@@ -124,12 +124,12 @@ namespace Autodesk.AutoCAD.AcSeamless
 					{
 						string productUpdateRootKeyHKCU = GetProductUpdateHKCU(state.ProdInfo.productRootKey);
 						if (productUpdateRootKeyHKCU == null)
-							return;
+							continue;
 						// Specific to the product that's set of Highlights
 						using (RegistryKey currKey = Utils.OpenRegistry(productUpdateRootKeyHKCU, true))
 						{
 							if (currKey == null)
-								return;
+								continue;
 							// If all updates with notifications have been reset, then basically there are no new updates to show so
 							//	treat all updates as the first one next time.  This is done so a new install of an incremental patch
 							//	will not show all the highlights we never wanted to show the user and will not show the first update
@@ -153,7 +153,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 								continue;
 							}
 							if (currKey == null)
-								return;
+								continue;
 							currKey.SetValue("CurrentRevision[" + rootKeyParts.Value.ProdID + "]", (object)state.UpdatesCurrRevValue);
 						}
 					}

@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 foreach (Workspace wsItem in CUISource.Workspaces)
                 {
 #pragma warning disable CS8602 // Dereference of a possibly null reference.
-                    if (wsItem.Revision.UpdateVersion == updateVersion)
+                    if (wsItem.Revision != null && wsItem.Revision.UpdateVersion == updateVersion)
 #pragma warning restore CS8602 // Dereference of a possibly null reference.
                     {
                         Workspace tgtWS = this.CUITarget.getWorkspace(wsItem.Name);
@@ -100,10 +100,12 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                         if (wsTabTgt == null)
                         {
-                            wsTabTgt = new WSRibbonTabSourceReference(source.WorkspaceRibbonRoot);
+                            wsTabTgt = new WSRibbonTabSourceReference(target.WorkspaceRibbonRoot);
                             wsTabTgt.CopyFrom(wsTab);
+                            wsTabTgt.Panels.Clear();
                             wsTabTgt.ElementID = wsTab.ElementID;
                             wsTabTgt.Show = false;
+                            target.WorkspaceRibbonRoot.WorkspaceTabs.Add(wsTabTgt);
                         }
 
                         foreach (WSRibbonPanelSourceReference panelItem in wsTab.Panels)

@@ -53,6 +53,38 @@ namespace Autodesk.AutoCAD.AcSeamless.Tests
         }
 
         [Fact]
+        public void UpdateFollowsTheUsersLayoutAndBringsNewWorkspaceTabs()
+        {
+            // The user moved R_DRAW2 into a row panel; the update adds a button to it, a new button to the user's split
+            // button S1 (in a new row), a new tab in the workspace, and a workspace without revision.
+            File.WriteAllText(user, CuiFiles.User.Replace("<RibbonCommandButton UID=\"B_LINE\" Text=\"Line\"><Revision /></RibbonCommandButton>", """
+                <RibbonCommandButton UID="B_LINE" Text="Line"><Revision /></RibbonCommandButton>
+                <RibbonSplitButton UID="S1" Text="S"><Revision /><RibbonCommandButton UID="B_A" Text="A"><Revision /></RibbonCommandButton></RibbonSplitButton>
+                <RibbonRowPanel UID="RP"><Revision /><RibbonRow UID="R_DRAW2"><Revision /><RibbonCommandButton UID="B_OLD" Text="Old"><Revision /></RibbonCommandButton></RibbonRow></RibbonRowPanel>
+                """));
+            File.WriteAllText(update, CuiFiles.Update.Replace("<RibbonCommandButton UID=\"B_ARC\" Text=\"Arc\"><Revision UpdateVersion=\"1\" /></RibbonCommandButton>\n      </RibbonRow>", """
+                <RibbonCommandButton UID="B_OLD" Text="Old"><Revision /></RibbonCommandButton><RibbonCommandButton UID="B_ARC" Text="Arc"><Revision UpdateVersion="1" /></RibbonCommandButton></RibbonRow>
+                <RibbonRow UID="R_DRAW3"><Revision UpdateVersion="1" /><RibbonSplitButton UID="S1" Text="S"><Revision UpdateVersion="1" />
+                  <RibbonCommandButton UID="B_A" Text="A"><Revision /></RibbonCommandButton><RibbonCommandButton UID="B_NEWC" Text="N"><Revision UpdateVersion="1" /></RibbonCommandButton></RibbonSplitButton></RibbonRow>
+                """).Replace("</RibbonRoot>", """
+                <RibbonTabSource UID="T_NEW" Text="New"><Revision UpdateVersion="1" /><RibbonPanelSourceReference UID="PR_NEW2" PanelId="P_NEW"><Revision UpdateVersion="1" /></RibbonPanelSourceReference></RibbonTabSource></RibbonRoot>
+                """).Replace("</WSRibbonRoot>", """
+                <WSRibbonTabSourceReference UID="WST_NEW" TabId="T_NEW"><Revision UpdateVersion="1" /><WSRibbonPanelSourceReference UID="WSP_NEW2" PanelId="P_NEW"><Revision UpdateVersion="1" /></WSRibbonPanelSourceReference></WSRibbonTabSourceReference></WSRibbonRoot>
+                """).Replace("</MenuGroup>", "<Workspace UID=\"WS_3D\" Name=\"3D\" /></MenuGroup>"));
+
+            Merge();
+
+            var cui = new CustomizationSection(user);
+            var row1 = (RibbonRow)cui.MenuGroup.RibbonRoot.RibbonPanelSources["P_DRAW"].Items["R_DRAW1"];
+            Assert.Equal(new[] { "B_OLD", "B_ARC" }, Ids(((RibbonRow)((RibbonRowPanel)row1.Items["RP"]).Items["R_DRAW2"]).Items));
+            var split = (RibbonSplitButton)((RibbonRow)cui.MenuGroup.RibbonRoot.RibbonPanelSources["P_DRAW"].Items["R_DRAW3"]).Items["S1"];
+            Assert.Equal(new[] { "B_A", "B_NEWC" }, Ids(split.Items));
+            var tabs = cui.getWorkspace("Drafting").WorkspaceRibbonRoot.WorkspaceTabs;
+            Assert.Equal(new[] { "WST_HOME", "WST_NEW" }, tabs.Cast<WSRibbonTabSourceReference>().Select(t => t.ElementID));
+            Assert.Equal("P_NEW", Assert.Single(tabs[1].Panels.Cast<WSRibbonPanelSourceReference>()).PanelId);
+        }
+
+        [Fact]
         public void RollbackTakesTheUpdateOutAndKeepsTheRest()
         {
             Merge();
@@ -70,6 +102,24 @@ namespace Autodesk.AutoCAD.AcSeamless.Tests
             Assert.Equal(new[] { "P_DRAW" }, tab.Panels.Cast<WSRibbonPanelSourceReference>().Select(p => p.PanelId));
             Assert.Equal(1, panels["P_MINE"].Revision.UserVersion);
             Assert.False(new CUIUnmerger().RunUnmerge(user, 0, "acad.task"));
+        }
+
+        [Fact]
+        public void RollbackLeavesWhatTheUpdateDidNotBring()
+        {
+            Merge();
+            // An item and a panel reference without revision, another task's panel reference, and the update's workspace without ribbon.
+            File.WriteAllText(user, File.ReadAllText(user).Replace("<RibbonRow UID=\"R_DRAW1\">", "<RibbonSeparator UID=\"SEP_X\" /><RibbonRow UID=\"R_DRAW1\">")
+                .Replace("<WSRibbonPanelSourceReference UID=\"WSP_DRAW\"", "<WSRibbonPanelSourceReference UID=\"WSP_X\" PanelId=\"P_MINE\" /><WSRibbonPanelSourceReference UID=\"WSP_O\" PanelId=\"P_MINE\"><Revision UpdateVersion=\"1\" UpdateSource=\"other.task\" /></WSRibbonPanelSourceReference><WSRibbonPanelSourceReference UID=\"WSP_DRAW\"")
+                .Replace("</MenuGroup>", "<Workspace UID=\"WS_E\" Name=\"E\"><Revision UpdateVersion=\"1\" UpdateSource=\"acad.task\" /></Workspace></MenuGroup>"));
+
+            Assert.True(new CUIUnmerger().RunUnmerge(user, 1, "acad.task"));
+
+            var cui = new CustomizationSection(user);
+            Assert.Equal(new[] { "SEP_X", "R_DRAW1" }, Ids(cui.MenuGroup.RibbonRoot.RibbonPanelSources["P_DRAW"].Items));
+            var tab = (WSRibbonTabSourceReference)cui.getWorkspace("Drafting").WorkspaceRibbonRoot.WorkspaceTabs[0];
+            Assert.Equal(new[] { "WSP_X", "WSP_O", "WSP_DRAW" }, tab.Panels.Cast<WSRibbonPanelSourceReference>().Select(p => p.ElementID));
+            Assert.Null(cui.getWorkspace("E"));
         }
     }
 }

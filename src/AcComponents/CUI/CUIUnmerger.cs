@@ -121,7 +121,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             if (items != null)
             {
                 var queryItems = items.Cast<RibbonItem>().ToList();
-                foreach (var childItem in queryItems.Where(x => x.Revision.UpdateVersion == revertVersion))
+                foreach (var childItem in queryItems.Where(x => x.Revision?.UpdateVersion == revertVersion))
                 {
                     if (RecurseUnmergeRibbon(childItem, revertVersion)) //child item was/is empty after removing additional items
                     {
@@ -209,7 +209,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                             updCuiItems.Add(wstr);
                             foreach(WSRibbonPanelSourceReference wsrp in wstr.Panels ?? new WorkspaceRibbonPanelCollection())
                             {
-                                if (wsrp.Revision.UpdateVersion == revertVersion)
+                                if (wsrp.Revision?.UpdateVersion == revertVersion && wsrp.Revision?.UpdateSource == taskFileName)
                                 {
                                     updCuiItems.Add(wsrp);
                                 }
@@ -259,7 +259,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             // for each wscui (Workspace) remove its reference from the prev cui (CustomizationSectionInternal)
             foreach(Workspace wscui in updCuiItems.Where(x => x is Workspace).Cast<Workspace>())
             {
-                if (wscui.WorkspaceRibbonRoot.WorkspaceTabs.Count == 0)
+                if ((wscui.WorkspaceRibbonRoot?.WorkspaceTabs.Count ?? 0) == 0)
                 {
                     CUI.Workspaces.Remove(wscui);
                 }

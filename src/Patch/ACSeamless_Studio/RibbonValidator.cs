@@ -42,7 +42,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             var methods = typeof(RibbonValidator).GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.GetCustomAttribute(typeof(ValidationMethod)) != null);
-            var valid = true;
+            var valid = CUISource.CUIParseError == null || CUISource.CUIParseError.Count == 0;
             var msgs = new StringBuilder();
             if (CUISource.CUIParseError != null)
             {
@@ -123,6 +123,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         [ValidationMethod]
         internal bool ValidateHelper_Subpanel(StringBuilder msgs)
         {
+            var msgsLength = msgs.Length;
             var updateElements = RibbonHelper.GetUpdateElements(CUISource);
             if (updateElements.Count > 0)
             {
@@ -138,7 +139,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         }
                         else
                         {
-                            if (element.Revision.UpdateVersion > 0 && ((RibbonItem)element.Parent).Revision.UpdateVersion < element.Revision.UpdateVersion)
+                            if (element.Revision.UpdateVersion > 0 && (((RibbonItem)element.Parent).Revision?.UpdateVersion ?? 0) < element.Revision.UpdateVersion)
                             {
                                 msgs.AppendFormat("{0}'s Parent must share the same or larger Revision.\n", element.ElementID);
                             }
@@ -215,7 +216,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     }
                 }
             }
-            return string.IsNullOrEmpty(msgs.ToString());
+            return msgs.Length == msgsLength;
         }
 
         [ValidationMethod]
@@ -292,7 +293,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                             }
                             else
                             {
-                                var changedItems = flattened.Where(x => x.Revision.UpdateVersion > 0);
+                                var changedItems = flattened.Where(x => x.Revision != null && x.Revision.UpdateVersion > 0);
                                 if (changedItems.Count() < flattened.Count)
                                 {
                                     var splitButtons = changedItems.Where(x => x is RibbonSplitButton);
@@ -312,7 +313,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                             foreach (var split in splitButtons)
                                             {
                                                 var items = (split as RibbonSplitButton).Items.Cast<RibbonItem>();
-                                                if (items.Where(y => y.Revision.UpdateVersion > 0).Count() == items.Count())
+                                                if (items.Where(y => y.Revision != null && y.Revision.UpdateVersion > 0).Count() == items.Count())
                                                 {
                                                     hasSplits = false;
                                                 }
@@ -405,10 +406,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                     var row_obj = row as RibbonRow;
                     var n_affected = 0;
                     var directChildModifications = new List<RibbonItem>();
+                    RibbonSeparator separator = null;
                     foreach (var element in row_obj.Items.Cast<RibbonItem>())
                     {
-                        RibbonSeparator separator = null;
-                        if (element.Revision.UpdateVersion > 0)
+                        if (element.Revision != null && element.Revision.UpdateVersion > 0)
                         {
                             n_affected += 1;
                             if (element is RibbonSeparator)
@@ -417,7 +418,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                             }
                             else if (element is AbstractRibbonSubPanel)
                             {
-                                if (separator != null)
+                                if (separator == null)
                                 {
                                     msgs.AppendFormat("{0} needs to be delivered after a RibbonSeparator\n", element.ElementID);
                                     valid = false;

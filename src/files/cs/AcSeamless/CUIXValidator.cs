@@ -38,7 +38,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             if (CUISource == null) return "CUI load Failed.";
             IEnumerable<MethodInfo> methods = typeof(CUIXValidator).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Where(x => x.GetCustomAttribute(typeof(ValidationMethod))!=null);
-            bool isValid=true;
+            bool isValid = CUISource.CUIParseError == null || CUISource.CUIParseError.Count == 0;
             StringBuilder sb = new StringBuilder();
             if (CUISource.CUIParseError != null)
             {

@@ -102,7 +102,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             //check to see if update item is in the panel...
             IEnumerable<RibbonItem> o = UpdateElements.Where(x => !IsRibbonSourceType(x) && !(x is RibbonPanelSourceReference) && //Any Element in the png, but it is not an RS or RSR   AND
-                    (x.ElementID.Equals(panel.ElementID) || RibbonHelper.FindParent<RibbonPanelSource>(x).ElementID.Equals(panel.ElementID))); //where the parent of that element is the Panel or the parent of that element is the panel. (needed to catch the last row)
+                    (x.ElementID.Equals(panel.ElementID) || panel.ElementID.Equals(RibbonHelper.FindParent<RibbonPanelSource>(x)?.ElementID))); //where the parent of that element is the Panel or the parent of that element is the panel. (needed to catch the last row)
 
             //Has Row Layout...
             bool possibleWrapper = true;
@@ -493,7 +493,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     RibbonItem existingItem = RibbonHelper.FindElement(CUITarget, itemToAdd.ElementID) as RibbonItem;
                     if (existingItem != null && existingItem is RibbonRow && parentOverride == null && wrapInFold)
                     {
-                        if (itemToAdd.Parent is RibbonPanelSource && !(existingItem.Parent is RibbonPanelSource))
+                        if (itemToAdd.Parent is RibbonPanelSource && WrapperRow != null && !(existingItem.Parent is RibbonPanelSource))
                         {
                             
                             existingItem = WrapperRow;
@@ -618,7 +618,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 if (TargetUID_Original.Keys.Contains(itemToAdd.ElementID))
                 {
                     targetSubItems.Add(PreserveUserChanges(TargetUID_Original[itemToAdd.ElementID] as RibbonItem, itemToAdd));
-                    foreach (RibbonItem item in (itemToAdd as RibbonSplitButton).Items) { PreserveUserChanges(TargetUID_Original[item.ElementID] as RibbonItem, item); }
+                    foreach (RibbonItem item in (itemToAdd as RibbonSplitButton).Items) { if (TargetUID_Original.Keys.Contains(item.ElementID)) { PreserveUserChanges(TargetUID_Original[item.ElementID] as RibbonItem, item); } }
                 }
                 else if (!HasOldElements(itemToAdd))
                 {
@@ -1005,7 +1005,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                         PropertyInfo itemsProperty2 = itemInCU.GetType().GetProperty("Items");
 
-                        (itemsProperty.GetValue(itemInCU) as RibbonItemCollection).Add(newItem);
+                        (itemsProperty2.GetValue(itemInCU) as RibbonItemCollection).Add(newItem);
 
                         itemInCU = newItem;
                     }

@@ -67,11 +67,6 @@ namespace Autodesk.AutoCAD.AcSeamless
                     visitedTabs = new HashSet<string>();
                     var ribbon = ComponentManager.Ribbon;
 
-                    if (ribbon != null && ribbon.ActiveTab != null)
-                    {
-                        visitedTabs.Add(ribbon.ActiveTab.Id);
-                    }
-
                     if (clearVisitedTabsDeferred)
                     {
                         clearVisitedTabsDeferred = false;
@@ -79,6 +74,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                     else
                     {
                         DeserializeVisitedTabs();
+                    }
+
+                    if (ribbon != null && ribbon.ActiveTab != null)
+                    {
+                        visitedTabs.Add(ribbon.ActiveTab.Id);
                     }
                 }
             }

@@ -143,6 +143,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     return;
                 }
+                if (ribItemType == null)
+                {
+                    return;
+                }
 
                 string elementId = null;
                 if (ribItemType == typeof(RibbonCommandButton) || ribItemType == typeof(RibbonDialogBoxLauncher))

@@ -587,6 +587,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             public WeakReference<FrameworkElement> RootInstance { get; set; }
             public Dictionary<string, WeakReference<FrameworkElement>> ControlInstances { get; set; }
             public Dictionary<string, Util.AdornerPosition> ControlHighlightPositions { get; set; }
+            public Dictionary<string, HighlightMode> ControlHighlightModes { get; set; }
         }
 
         public static bool SetWPFItemHighlight(Type controlType, string uid, HighlightMode mode, string position)
@@ -609,7 +610,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                     RootType = controlType,
                     RootInstance = null,
                     ControlInstances = new Dictionary<string, WeakReference<FrameworkElement>>(),
-                    ControlHighlightPositions = new Dictionary<string, Util.AdornerPosition>()
+                    ControlHighlightPositions = new Dictionary<string, Util.AdornerPosition>(),
+                    ControlHighlightModes = new Dictionary<string, HighlightMode>()
                 });
 
                 RoutedEvent routedEvent = null;
@@ -645,6 +647,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                             else
                             {
                                 registeredHighlightTypes[controlType].RootInstance = new WeakReference<FrameworkElement>(root);
+                                foreach (string key in registeredHighlightTypes[controlType].ControlInstances.Keys.ToList())
+                                {
+                                    registeredHighlightTypes[controlType].ControlInstances[key] = null;
+                                }
                             }
                         }
 
@@ -657,7 +663,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 {
                                     registeredHighlightTypes[controlType].ControlInstances[uid] = new WeakReference<FrameworkElement>(item);
                                     UIHighlighter.Highlight(item,
-                                        mode != HighlightMode.None,
+                                        registeredHighlightTypes[controlType].ControlHighlightModes[uid] != HighlightMode.None,
                                         UIHighlighter.AdornerType.Dependency,
                                         registeredHighlightTypes[controlType].ControlHighlightPositions[uid]);
                                 }
@@ -673,11 +679,12 @@ namespace Autodesk.AutoCAD.AcSeamless
                 registeredHighlightTypes[controlType].ControlInstances.Add(uid, null);
                 registeredHighlightTypes[controlType].ControlHighlightPositions.Add(uid, adornerPosition);
             }
+            registeredHighlightTypes[controlType].ControlHighlightModes[uid] = mode;
 
             // We know at least one instance of controlType is loaded,
             // We can call UIHighlighter.Highlight in case the control is loaded before this function is called,
             // Otherwise, the call will be executed from the Highlight function
-            foreach (var entry in registeredHighlightTypes)
+            foreach (var entry in registeredHighlightTypes.Where(x => x.Key == controlType))
             {
                 if (entry.Value.RootInstance != null)
                 {
@@ -688,7 +695,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         // Only when all controls have been found
                         if (!entry.Value.ControlInstances.Values.Any(x => x == null))
                         {
-                            foreach (var instance in entry.Value.ControlInstances)
+                            foreach (var instance in entry.Value.ControlInstances.Where(x => x.Key == uid))
                             {
                                 FrameworkElement item = null;
                                 if (instance.Value.TryGetTarget(out item))
@@ -703,9 +710,12 @@ namespace Autodesk.AutoCAD.AcSeamless
                     }
                     else
                     {
+                        // The window was closed: find its controls again when it is loaded next.
                         entry.Value.RootInstance = null;
-                        entry.Value.ControlInstances.Clear();
-                        entry.Value.ControlHighlightPositions.Clear();
+                        foreach (string key in entry.Value.ControlInstances.Keys.ToList())
+                        {
+                            entry.Value.ControlInstances[key] = null;
+                        }
                     }
                 }
             }

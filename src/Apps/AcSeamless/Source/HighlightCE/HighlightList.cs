@@ -92,13 +92,13 @@ namespace Autodesk.AutoCAD.AcSeamless
             return null;
         }
 
-        public void WriteXML(string filePath)
+        public bool WriteXML(string filePath)
         {
-            WriteXML(filePath, this);
+            return WriteXML(filePath, this);
         }
 
-        // Takes a HighlightList and writes it out to an xml file
-        public static void WriteXML(string filePath, HighlightList dataList)
+        // Takes a HighlightList and writes it out to an xml file; false when it could not be written
+        public static bool WriteXML(string filePath, HighlightList dataList)
         {
             try
             {
@@ -108,9 +108,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                     XmlSerializer serializer = new XmlSerializer(typeof(HighlightList));
                     serializer.Serialize(fs, dataList);
                 }
+                return true;
             }
             catch
             {
+                return false;
             }
         }
     }

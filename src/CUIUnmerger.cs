@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     //If its a third party product, only update profiles belonging to AutoCAD that also belong to us as well
                     if (!Utils.IsVanillaAutoCAD())
                     {                        
-                        string currentProfileName = Path.GetFileName(cuixFile).ToLower();
+                        string profileCuixName = Path.GetFileName(cuixFile).ToLower();
                         string mainCuixName = Utils.GetRootProductName() + ".cuix"; 
 
                         var isAutoCADProfile = true;
@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         }
                         else
                         {
-                            isAutoCADProfile = currentProfileName.Equals(mainCuixName);
+                            isAutoCADProfile = profileCuixName.Equals(mainCuixName);
                         }
 
                         if (isAutoCADProfile == false || taskFileName.Equals(Utils.GetRootProductName() + ".task") == false)
@@ -125,13 +125,13 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     if (RecurseUnmergeRibbon(childItem, revertVersion)) //child item was/is empty after removing additional items
                     {
-                        int prevUserVerison = item.Revision != null ? item.Revision.UserVersion : 0;
+                        int prevUserVersion = item.Revision != null ? item.Revision.UserVersion : 0;
 
                         items.RemoveAt(items.IndexOf(childItem.ElementID));
 
                         if (item.Revision != null)
                         {
-                            item.Revision.SerializedUserVersion = prevUserVerison;
+                            item.Revision.SerializedUserVersion = prevUserVersion;
                         }
                         Logger.Log(2, childItem.ElementID + " of type " + childItem.GetType().ToString() + " removed.");
                     }
@@ -233,11 +233,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                 wstr.Panels.Remove(wsrp);
             }
             // for each rstr (WSRibbonTabSourceReference) remove its reference from the prev wsrr (WSRibbonRoot)
-            var uvs = new Dictionary<WSRibbonRoot, int>();
+            var rootUserVersions = new Dictionary<WSRibbonRoot, int>();
             foreach(WSRibbonTabSourceReference wstr in updCuiItems.Where(x => x is WSRibbonTabSourceReference).Cast<WSRibbonTabSourceReference>())
             {
                 var wsrr = (WSRibbonRoot)wstr.Parent;
-                uvs.TryAdd(wsrr, wsrr.Revision != null ? wsrr.Revision.UserVersion : 0);
+                rootUserVersions.TryAdd(wsrr, wsrr.Revision != null ? wsrr.Revision.UserVersion : 0);
                 if (wstr.Panels.Count == 0)
                 {
                     wsrr.WorkspaceTabs.Remove(wstr);
@@ -268,9 +268,9 @@ namespace Autodesk.AutoCAD.AcSeamless
                     // if we are removing items from a used node, re-roll it back...
                     wscui.Revision.SerializedUpdateVersion = newUpd;
                     wscui.WorkspaceRibbonRoot.Revision.SerializedUpdateVersion = newUpd;
-                    if (uvs.ContainsKey(wscui.WorkspaceRibbonRoot))
+                    if (rootUserVersions.ContainsKey(wscui.WorkspaceRibbonRoot))
                     {
-                        wscui.WorkspaceRibbonRoot.Revision.SerializedUserVersion = uvs[wscui.WorkspaceRibbonRoot];
+                        wscui.WorkspaceRibbonRoot.Revision.SerializedUserVersion = rootUserVersions[wscui.WorkspaceRibbonRoot];
                     }
                 }
             }

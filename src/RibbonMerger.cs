@@ -437,7 +437,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             IEnumerable<string> backupCIDs = backup.Select(x => x.ElementID);
 
-            List<string> originalChilden = RibbonHelper.Flatten(existingItem).Select(x => x.ElementID).ToList();
+            List<string> originalChildren = RibbonHelper.Flatten(existingItem).Select(x => x.ElementID).ToList();
 
             List<string> processed = new List<string>();
 
@@ -449,7 +449,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         AddOrUpdateRibbonControl(item, updateVersion, updateSource, null);
                     }
-                    else if (backupCIDs.Contains(item.ElementID) && !originalChilden.Contains(item.ElementID))
+                    else if (backupCIDs.Contains(item.ElementID) && !originalChildren.Contains(item.ElementID))
                     {
                         p.Add(item);
                     }
@@ -581,7 +581,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 return;
             }
 
-            RibbonItem seperator = targetSubItems.Cast<RibbonItem>().LastOrDefault(x => x is RibbonSeparator && x.Revision != null && x.Revision.UpdateVersion > 0);
+            RibbonItem separator = targetSubItems.Cast<RibbonItem>().LastOrDefault(x => x is RibbonSeparator && x.Revision != null && x.Revision.UpdateVersion > 0);
 
             //one edge condition missed - new added control that is separated from another new added control by a separator in the same container, or the v0 original separator gets added, double separator
 
@@ -592,7 +592,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                    
 
-                if (seperator == null)
+                if (separator == null)
                 {
                     targetSubItems.Add(itemToAdd);
                     UpdateRevision(itemToAdd, updateVersion, updateSource);
@@ -635,7 +635,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 if (itemToAdd.Parent is RibbonSplitButton)
                 {
-                    if (seperator == null)
+                    if (separator == null)
                     {
                         RibbonSeparator s = new RibbonSeparator();
                         targetSubItems.Add(s);
@@ -670,7 +670,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                 //Follow the source separator here: a slide out may go before a new row, so when the target collection already holds items,
                 //insert a separator into the source list ahead of this item and add it to the target collection, keeping the source order.
-                if (seperator == null && isSlideOutItem == false && ((System.Collections.CollectionBase)targetSubItems).Count > 0 && sourceSubItems != null) 
+                if (separator == null && isSlideOutItem == false && ((System.Collections.CollectionBase)targetSubItems).Count > 0 && sourceSubItems != null) 
                 {
                     RibbonSeparator q = new RibbonSeparator();
                     sourceSubItems.Insert(sourceSubItems.IndexOf(itemToAdd), q);
@@ -1300,13 +1300,13 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             int i = sourceCollection.IndexOf(a.ElementID);
 
-            string this_is_a_useless_name_c1 = null;
-            string this_is_a_useless_name_c2 = null;
+            string previousElementID = null;
+            string nextElementID = null;
 
-            if (i > 0) { this_is_a_useless_name_c1 = sourceCollection[i - 1].ElementID; }
-            if (i < sourceCollection.Count - 1) { this_is_a_useless_name_c2 = sourceCollection[i + 1].ElementID; }
+            if (i > 0) { previousElementID = sourceCollection[i - 1].ElementID; }
+            if (i < sourceCollection.Count - 1) { nextElementID = sourceCollection[i + 1].ElementID; }
 
-            return new string[] { this_is_a_useless_name_c1, this_is_a_useless_name_c2 };
+            return new string[] { previousElementID, nextElementID };
         }
 
         static void AddOrInsertElement(RibbonItem a, RibbonItemCollection sourceCollection, RibbonItemCollection targetCollection)

@@ -374,17 +374,17 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             CUIXMergeResult result;
 
-            var targetFileName = Path.GetFileName(sourceCUIX);
+            var sourceFileName = Path.GetFileName(sourceCUIX);
             var currentProfCUIXFileName = Path.GetFileName(targetCUIX);
 
             bool bUpdateMatch = true;
             switch (MergeBehavior)
             {
                 case CUIXMergeBehavior.ProductNameOnly:
-                    bUpdateMatch = targetFileName.ToLower().Equals(currentProfCUIXFileName.ToLower());
+                    bUpdateMatch = sourceFileName.ToLower().Equals(currentProfCUIXFileName.ToLower());
                     break;
                 case CUIXMergeBehavior.ProductRoamableOnly:
-                    bUpdateMatch = targetFileName.ToLower().Equals(currentProfCUIXFileName.ToLower())
+                    bUpdateMatch = sourceFileName.ToLower().Equals(currentProfCUIXFileName.ToLower())
                         && targetCUIX.ToLower().StartsWith(Utils.GetUserSupportFolder().ToLower(), StringComparison.Ordinal);
                     break;
                 default:
@@ -468,7 +468,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                     {
                                         var sourceMenuFileName = Path.GetFileName(sourceCuix).ToLower();
                                         var currentProfMenuFileName = Path.GetFileName(cuiTarget).ToLower();
-                                        var targetListMenuFileName = Utils.GetRootProductName() + ".cuix";
+                                        var rootMenuFileName = Utils.GetRootProductName() + ".cuix";
 
                                         bool bRootUpdate = true;
                                         if (cuiTargetInfo.Item2 is bool b)
@@ -479,7 +479,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                         else
                                         {
                                             //If not given, perform test based on cuix name.
-                                            bRootUpdate = currentProfMenuFileName.Equals(targetListMenuFileName);
+                                            bRootUpdate = currentProfMenuFileName.Equals(rootMenuFileName);
                                         }
 
                                         if (bRootUpdate)
@@ -487,7 +487,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                             sourceCuix = rootUpdateCuix;
                                             SourceTaskFile = Utils.GetRootProductName() + ".task";
                                         }
-                                        else if (sourceMenuFileName.Equals(targetListMenuFileName))
+                                        else if (sourceMenuFileName.Equals(rootMenuFileName))
                                         {
                                             //Skip regular updates for a vertical cuix
                                             Logger.Log(2, $"Skipping merge for vertical ({sourceCuix}) -> ({cuiTarget})");

@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             if (fs1.CanSeek && fs2.CanSeek && fs1.Length != fs2.Length) return false;
             byte[] buffer1 = new byte[8];
             byte[] buffer2 = new byte[8];
-            bool eof;
+            bool moreToRead;
             do
             {
                 var len1 = fs1.ReadAtLeast(buffer1, 8, false);
@@ -146,8 +146,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     return false;
                 }
-                eof = len1 == 8 && len2 == 8;
-            } while ( eof);
+                moreToRead = len1 == 8 && len2 == 8;
+            } while ( moreToRead);
             return true;
         }
 

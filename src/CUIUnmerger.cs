@@ -65,10 +65,10 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                     CUIUnmerger unmerger = new CUIUnmerger();
 
-                    var highestUpdate = updState.UpdatesPrevRevValue.HasValue ? (int)updState.UpdatesPrevRevValue.Value : 0;
-                    var currentUpdate = (uint)(updState.UpdatesCurrRevValue.HasValue ? (int)updState.UpdatesCurrRevValue.Value : 0);
+                    var highestUpdate = updState.UpdatesPrevRevValue.HasValue ? updState.UpdatesPrevRevValue.Value : 0;
+                    var currentUpdate = updState.UpdatesCurrRevValue.HasValue ? updState.UpdatesCurrRevValue.Value : 0;
 
-                    for (uint i = (uint)highestUpdate; i > currentUpdate; i--)
+                    for (uint i = highestUpdate; i > currentUpdate; i--)
                     {
                         success &= unmerger.RunUnmerge(cuixFile, i, taskFileName);
                         Logger.Log(2, $"Removed Update {i} from {cuixFile}");

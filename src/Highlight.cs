@@ -139,7 +139,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         ribItemType = Type.GetType(hi.TypeName, true);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     return;
                 }
@@ -172,7 +172,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         Highlighter.SetStatusBarHighlight(hi.HelpID, mode);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }

@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.Windows.Features;
 using Autodesk.Internal.Windows;
 using Autodesk.Windows;
 using Autodesk.Windows.Palettes;
-using Converter = System.Convert;
 
 namespace Autodesk.AutoCAD.AcSeamless
 {
@@ -531,7 +530,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     //Check if already contains the item, then add
                     if (!highlightItemsMFC[dialogName].Any(item => item.ItemId == uid))
                     {
-                        highlightItemsMFC[dialogName].Add(new HighlightItemInfo(uid, Converter.ToInt32(mode)));
+                        highlightItemsMFC[dialogName].Add(new HighlightItemInfo(uid, Convert.ToInt32(mode)));
                     }
                 }
                 else 
@@ -544,7 +543,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 highlightItemsMFC[dialogName] = new List<HighlightItemInfo>
                 {
-                    new HighlightItemInfo(uid,Converter.ToInt32(mode))
+                    new HighlightItemInfo(uid,Convert.ToInt32(mode))
                 };
             }
         }
@@ -569,7 +568,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 highlightItemsWinForms.Add(dialogName, new Dictionary<string, int>());
             }
-            highlightItemsWinForms[dialogName][controlName] = Converter.ToInt32(mode);
+            highlightItemsWinForms[dialogName][controlName] = Convert.ToInt32(mode);
         }
 
         public static Dictionary<string, int> GetWinFormsDialogHighlightItems(string dialogName)

@@ -670,7 +670,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                 //Follow the source separator here: a slide out may go before a new row, so when the target collection already holds items,
                 //insert a separator into the source list ahead of this item and add it to the target collection, keeping the source order.
-                if (separator == null && isSlideOutItem == false && ((System.Collections.CollectionBase)targetSubItems).Count > 0 && sourceSubItems != null) 
+                if (separator == null && isSlideOutItem == false && targetSubItems.Count > 0 && sourceSubItems != null) 
                 {
                     RibbonSeparator q = new RibbonSeparator();
                     sourceSubItems.Insert(sourceSubItems.IndexOf(itemToAdd), q);
@@ -961,7 +961,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             foreach (RibbonItem source in sourceSubItems)
             {
-                CustomizationElement ce = RibbonHelper.FindElement(CUITarget, (source as RibbonItem).ElementID);
+                CustomizationElement ce = RibbonHelper.FindElement(CUITarget, source.ElementID);
 
                 if (ce != null)
                 {
@@ -1165,9 +1165,9 @@ namespace Autodesk.AutoCAD.AcSeamless
         static void UpdateRevision(RibbonItem item, int updateVersion, string updateSource)
         {
             item.SetRevision();
-            (item as VersionableElement).Revision.SerializedUserVersion = 0;
-            (item as VersionableElement).Revision.SerializedUpdateVersion = updateVersion;
-            (item as VersionableElement).Revision.SerializedUpdateSource = updateSource;
+            item.Revision.SerializedUserVersion = 0;
+            item.Revision.SerializedUpdateVersion = updateVersion;
+            item.Revision.SerializedUpdateSource = updateSource;
         }
 
         static RibbonItem PreserveUserChanges(RibbonItem origItem, RibbonItem itemToAdd)
@@ -1182,7 +1182,6 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
 
                 System.Reflection.PropertyInfo[] properties = origItem.GetType().GetProperties(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
-                Dictionary<PropertyInfo, string> e = new Dictionary<PropertyInfo, string>();
                 foreach (PropertyInfo info in properties.Where(x => x.PropertyType == typeof(string)))
                 {
                     if (info.CanWrite) { info.SetValue(itemToAdd, info.GetValue(origItem)); }

@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 CUISource = new CustomizationSection(srcFile);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 CUISource = null;
             }

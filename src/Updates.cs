@@ -139,9 +139,9 @@ namespace Autodesk.AutoCAD.AcSeamless
 								state.UpdatesPrevRevValue = state.UpdatesCurrRevValue;
 								state.IsFirstHighlight = false;
 							}
-							currKey.SetValue(UPDATES_PREV_REV_KEY, (object)state.UpdatesPrevRevValue);
-							currKey.SetValue(UPDATES_CURR_REV_KEY, (object)state.UpdatesCurrRevValue);
-							currKey.SetValue(UPDATES_IS_FIRST_UPDATE, (object)state.IsFirstHighlight);
+							currKey.SetValue(UPDATES_PREV_REV_KEY, state.UpdatesPrevRevValue);
+							currKey.SetValue(UPDATES_CURR_REV_KEY, state.UpdatesCurrRevValue);
+							currKey.SetValue(UPDATES_IS_FIRST_UPDATE, state.IsFirstHighlight);
 						}
 
 						using (RegistryKey currKey = Utils.OpenRegistry(GetCurrentProfileKey(), true))
@@ -154,7 +154,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 							}
 							if (currKey == null)
 								continue;
-							currKey.SetValue("CurrentRevision[" + rootKeyParts.Value.ProdID + "]", (object)state.UpdatesCurrRevValue);
+							currKey.SetValue("CurrentRevision[" + rootKeyParts.Value.ProdID + "]", state.UpdatesCurrRevValue);
 						}
 					}
 				}
@@ -525,7 +525,6 @@ namespace Autodesk.AutoCAD.AcSeamless
 				return false;
 			}
 			var state = CurrentProductUpdateState.Value;
-			byte[] seriailization = state.VisitedTabs;
 			if (ProductRootKey is null) {
 				return false;
 			}
@@ -538,7 +537,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 			if (key is null) {
 				return false;
 			}
-			key.SetValue(UPDATES_VISITED_TABS, seriailization, RegistryValueKind.Binary);
+			key.SetValue(UPDATES_VISITED_TABS, state.VisitedTabs, RegistryValueKind.Binary);
 
 			return true;
 		}

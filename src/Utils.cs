@@ -48,7 +48,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             string curProdReg = HostApplicationServices.Current.UserRegistryProductRootKey;
             string defProfileName = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CPROFILE") as string;
-            string regPath = string.Format(@"{0}\Profiles\{1}\General Configuration", (object)curProdReg, (object)defProfileName);
+            string regPath = string.Format(@"{0}\Profiles\{1}\General Configuration", curProdReg, defProfileName);
             using RegistryKey keyDefProfileCustomization = Registry.CurrentUser.OpenSubKey(regPath);
             if (keyDefProfileCustomization != null)
             {

@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             try
             {
-                Logger.Log(1, "[Seamless] Unmerging CUI...");
+                Logger.Log(Logger.Level.Info, "[Seamless] Unmerging CUI...");
                 bool success = true;
 
                 var cLocale = Utils.GetCurrentLocale();
@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         {
                             if (isAutoCADProfile == true || taskFileName.Equals(UserData.GetProductName()?.ToLower() + ".task") == false)
                             {
-                                Logger.Log(2, "Skipping unmerge for " + cuixFile);
+                                Logger.Log(Logger.Level.Verbose, "Skipping unmerge for " + cuixFile);
                                 continue;
                             }
                         }
@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     for (uint i = highestUpdate; i > currentUpdate; i--)
                     {
                         success &= unmerger.RunUnmerge(cuixFile, i, taskFileName);
-                        Logger.Log(2, $"Removed Update {i} from {cuixFile}");
+                        Logger.Log(Logger.Level.Verbose, $"Removed Update {i} from {cuixFile}");
                     }
                 }
                 return success;
@@ -94,7 +94,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 return false;
             }
-            Logger.Log(1, "[Seamless] Unmerging " + srcFile + "...");
+            Logger.Log(Logger.Level.Info, "[Seamless] Unmerging " + srcFile + "...");
             var success = RunUnmergeRibbonMenuItem(revertVersion, taskFileName);
             success &= RunUnmergeRibbon(revertVersion, taskFileName);
             success &= RunUnmergeWorkspace(revertVersion, taskFileName);
@@ -133,7 +133,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         {
                             item.Revision.SerializedUserVersion = prevUserVersion;
                         }
-                        Logger.Log(2, childItem.ElementID + " of type " + childItem.GetType().ToString() + " removed.");
+                        Logger.Log(Logger.Level.Verbose, childItem.ElementID + " of type " + childItem.GetType().ToString() + " removed.");
                     }
                     else
                     {
@@ -142,7 +142,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         {
                             childItem.Revision.SerializedUpdateType = UpdateType.Unspecified;
                         }
-                        Logger.Log(2, $"{childItem.ElementID} of type {childItem.GetType().ToString()} version reverted to {childItem.Revision.SerializedUpdateVersion}.");
+                        Logger.Log(Logger.Level.Verbose, $"{childItem.ElementID} of type {childItem.GetType().ToString()} version reverted to {childItem.Revision.SerializedUpdateVersion}.");
                     }
                 }
                 return items.Count == 0;
@@ -171,7 +171,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         CUI.MenuGroup.RibbonRoot.RibbonTabSelectors.Remove(item as RibbonTabSelector);
                     }
-                    Logger.Log(2, item.ElementID + " of type " + item.GetType().ToString() + " removed.");
+                    Logger.Log(Logger.Level.Verbose, item.ElementID + " of type " + item.GetType().ToString() + " removed.");
                 }
                 else
                 {
@@ -182,7 +182,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         item.Revision.SerializedUpdateType = UpdateType.Unspecified;
                         item.Revision.SerializedUpdateSource = null;
                     }                    
-                    Logger.Log(2, $"{item.ElementID} of type {item.GetType().ToString()} version reverted to {item.Revision.SerializedUpdateVersion}.");
+                    Logger.Log(Logger.Level.Verbose, $"{item.ElementID} of type {item.GetType().ToString()} version reverted to {item.Revision.SerializedUpdateVersion}.");
 
                 }
             }

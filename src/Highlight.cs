@@ -31,7 +31,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             var curState = Application.GetSystemVariable("*SHOWNEWSTATE");
             if (curState != null)
             {
-                highlightState = (HighlightState)(Convert.ToInt32(curState) > 0 ? 1 : 0);
+                highlightState = Convert.ToInt32(curState) > 0 ? HighlightState.On : HighlightState.Off;
             }
 
             var sv = ApplicationServices.Application.UIBindings.SystemVariables["SHOWNEWSTATE"];
@@ -201,7 +201,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             var state = Application.GetSystemVariable("*SHOWNEWSTATE");
             if (state != null)
             {
-                HighlightState newState = (HighlightState)(Convert.ToInt32(state) > 0 ? 1 : 0);
+                HighlightState newState = Convert.ToInt32(state) > 0 ? HighlightState.On : HighlightState.Off;
 
                 if (newState != highlightState)
                 {

@@ -10,7 +10,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
         public static class Level { public const int Always = 0, Info = 1, Verbose = 2, Debug = 3; }
 
-        public static void Log(Autodesk.AutoCAD.Internal.LogLevel level, string s) => Log(3, s);
+        public static void Log(Autodesk.AutoCAD.Internal.LogLevel level, string s) => Log(Level.Debug, s);
 
         public static void Log(int indentLevel, string s)
         {

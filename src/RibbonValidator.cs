@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             if (CUISource == null)
             {
-                Logger.Log(1, "Invalid or missing CUI file");
+                Logger.Log(Logger.Level.Info, "Invalid or missing CUI file");
             }
         }
 

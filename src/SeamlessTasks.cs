@@ -168,7 +168,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             var logMessage = migrator.MigrateFile(dstFile, migratedFile);
             foreach (string msg in logMessage)
             {
-                Logger.Log(3, msg);
+                Logger.Log(Logger.Level.Debug, msg);
             }
             var attrStore = File.GetAttributes(dstFile);
             File.SetAttributes(dstFile, FileAttributes.Normal);
@@ -179,28 +179,28 @@ namespace Autodesk.AutoCAD.AcSeamless
 
         public virtual bool Run(FileMigrator migrator, String ext)
         {
-            Logger.Log(1, String.Format("[Seamless] Merging {0}...", ext.ToUpper()));
+            Logger.Log(Logger.Level.Info, String.Format("[Seamless] Merging {0}...", ext.ToUpper()));
             if (String.IsNullOrEmpty(SourceFile) || String.IsNullOrEmpty(TargetFile))
             {
                 foreach (string inputFile in Directory.GetFiles(Path.Combine(Utils.GetUserDataCacheFolder(), Utils.GetLanguageFolder(), "Support"), ext))
                 {
                     try
                     {
-                        Logger.Log(2, "{0}...", inputFile);
+                        Logger.Log(Logger.Level.Verbose, "{0}...", inputFile);
                         string srcFileName = Path.GetFileName(inputFile);
                         string dstFile = Path.Combine(Utils.GetUserSupportFolder(), srcFileName);
                         RunHelper(migrator, inputFile, dstFile);
                     }
                     catch (Exception ex)
                     {
-                        Logger.Log(1, ex.Message);
+                        Logger.Log(Logger.Level.Info, ex.Message);
                         return false;
                     }
                 }
             }
             else
             {
-                Logger.Log(2, "{0}...", SourceFile);
+                Logger.Log(Logger.Level.Verbose, "{0}...", SourceFile);
                 try
                 {
                     string src = SourceFile;
@@ -226,7 +226,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log(1, ex.Message);
+                    Logger.Log(Logger.Level.Info, ex.Message);
                     return false;
                 }
             }
@@ -326,7 +326,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
         private CUIXMergeResult RunDirectMerge()
         {
-            Logger.Log(1, string.Format("[Seamless] Merging {0} into {1}\n", SourceFile, TargetFile));
+            Logger.Log(Logger.Level.Info, string.Format("[Seamless] Merging {0} into {1}\n", SourceFile, TargetFile));
             
             RibbonMerger rm = new RibbonMerger();
             CUIXMergeResult result = rm.MergeCUIX(SourceFile, TargetFile, UpdateVersion, SourceTaskFile);
@@ -344,7 +344,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             string admigratorExe = Path.Combine(Utils.GetApplicationFolder(), "AdMigrator.exe");
             using Process admigratorProcess = new Process() { StartInfo = new ProcessStartInfo(admigratorExe, $"/s /inplace /source \"{sourceCUIX}\" /target \"{targetCUIX}\"") };
-            Logger.Log(3, admigratorExe + " " + admigratorProcess.StartInfo.Arguments);
+            Logger.Log(Logger.Level.Debug, admigratorExe + " " + admigratorProcess.StartInfo.Arguments);
 
             admigratorProcess.StartInfo.UseShellExecute = false;
             admigratorProcess.StartInfo.RedirectStandardError = true;
@@ -352,7 +352,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 (
                     (sender, args) =>
                     {
-                        Logger.Log(3, args.Data);
+                        Logger.Log(Logger.Level.Debug, args.Data);
                     }
                 );
             
@@ -363,7 +363,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             }
             else
             {
-                Logger.LogAndAssert(3, "[Seamless] AdMigrator failed to start.");
+                Logger.LogAndAssert(Logger.Level.Debug, "[Seamless] AdMigrator failed to start.");
                 isSuccess = false;
             }
 
@@ -399,29 +399,29 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                 {
                     RibbonMerger rm = new RibbonMerger();
-                    Logger.Log(2, $"Ribbon Merge Started({sourceCUIX} -> {targetCUIX})");
+                    Logger.Log(Logger.Level.Verbose, $"Ribbon Merge Started({sourceCUIX} -> {targetCUIX})");
                     result = rm.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion, SourceTaskFile);
                     if (result != CUIXMergeResult.OK)
                     {
-                        Logger.Log(2, "Ribbon merge ended with error or has already been merged.");
+                        Logger.Log(Logger.Level.Verbose, "Ribbon merge ended with error or has already been merged.");
                         return result;
                     }
                 }
 
                 {
-                    Logger.Log(2, $"Workspace Merge Started({sourceCUIX} -> {targetCUIX})");
+                    Logger.Log(Logger.Level.Verbose, $"Workspace Merge Started({sourceCUIX} -> {targetCUIX})");
                     WorkspaceMerger wm = new WorkspaceMerger();
                     result &= wm.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion, SourceTaskFile);
                 }
 
                 {
-                    Logger.Log(2, $"AdMigrator Merge Started({sourceCUIX} -> {targetCUIX})");
+                    Logger.Log(Logger.Level.Verbose, $"AdMigrator Merge Started({sourceCUIX} -> {targetCUIX})");
                     RunMergeAdMigrator(sourceCUIX, targetCUIX);
                 }
             }
             else
             {
-                Logger.Log(2, "[Seamless] No update or main CUIX found.");
+                Logger.Log(Logger.Level.Verbose, "[Seamless] No update or main CUIX found.");
                 result = CUIXMergeResult.SKIPPED;
             }
 
@@ -430,7 +430,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
         private CUIXMergeResult RunMerge()
         {
-            Logger.Log(1, "[Seamless] Merging CUI...");
+            Logger.Log(Logger.Level.Info, "[Seamless] Merging CUI...");
             CUIXMergeResult result = CUIXMergeResult.OK;
 
             CultureInfo cLocale = Utils.GetCurrentLocale();
@@ -490,7 +490,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                         else if (sourceMenuFileName.Equals(rootMenuFileName))
                                         {
                                             //Skip regular updates for a vertical cuix
-                                            Logger.Log(2, $"Skipping merge for vertical ({sourceCuix}) -> ({cuiTarget})");
+                                            Logger.Log(Logger.Level.Verbose, $"Skipping merge for vertical ({sourceCuix}) -> ({cuiTarget})");
                                             continue;
                                         }
                                     }
@@ -507,7 +507,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 }
                                 catch (Exception ex)
                                 {
-                                    Logger.LogAndAssert(2, $"[Seamless] Merging failed ({sourceCuix}) -> ({cuiTarget}): \n\t{ex.Message}");
+                                    Logger.LogAndAssert(Logger.Level.Verbose, $"[Seamless] Merging failed ({sourceCuix}) -> ({cuiTarget}): \n\t{ex.Message}");
                                 }
 
                                 //Restore to original task file.

@@ -26,7 +26,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             uint prevVer = state.UpdatesPrevRevValue.Value;
             uint curVer = state.UpdatesCurrRevValue.Value;
-            Logger.Log(0, $"\n[Updater] Using task file {taskFileName}, prev ver {prevVer.ToString()}, curr ver {curVer.ToString()}");
+            Logger.Log(Logger.Level.Always, $"\n[Updater] Using task file {taskFileName}, prev ver {prevVer.ToString()}, curr ver {curVer.ToString()}");
             string localTaskFile = Path.Combine(HostApplicationServices.Current.RoamableRootFolder, taskFileName);
             var localTask = SeamlessTasks.Parse(localTaskFile);
             if (prevVer <= curVer)
@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 if (globalTask == null || globalTask.Tasks == null || globalTask.Tasks.Length == 0)
                 {
                     bUserUpdateRequired = false;
-                    Logger.Log(1, "Bad or missing global task file (" + globalFile + ")");
+                    Logger.Log(Logger.Level.Info, "Bad or missing global task file (" + globalFile + ")");
                 }
                 else if (localTask == null || localTask.Tasks == null || localTask.Tasks.Length == 0)
                 {
@@ -55,7 +55,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     //Add new tasks to local task file
                     SeamlessTasks diff = SeamlessTasks.GetDiff(globalTask, localTask);
-                    Logger.Log(1, $"Task Count: {diff.Tasks.Count()}");
+                    Logger.Log(Logger.Level.Info, $"Task Count: {diff.Tasks.Count()}");
                     {
                         if (state.DoMerge)
                         {
@@ -82,23 +82,23 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 union.AddRange(diff.Tasks);
                                 localTask.Tasks = union.ToArray();
                                 SeamlessTasks.Write(localTask, localTaskFile);
-                                Logger.Log(1, $"Added {diff.Tasks.Length} tasks to {localTaskFile}");
+                                Logger.Log(Logger.Level.Info, $"Added {diff.Tasks.Length} tasks to {localTaskFile}");
                             }
                             else
                             {
                                 File.Copy(globalFile, localTaskFile, true);
-                                Logger.Log(1, $"Copied {globalFile} -> {localTaskFile}");
+                                Logger.Log(Logger.Level.Info, $"Copied {globalFile} -> {localTaskFile}");
                             }
                         }
                         catch (System.Exception ex)
                         {
-                            Logger.LogAndAssert(1, "Failed to copy local task file: " + ex.ToString());
+                            Logger.LogAndAssert(Logger.Level.Info, "Failed to copy local task file: " + ex.ToString());
                         }
                     }
                 }
                 else
                 {
-                    Logger.Log(1, "No Updates or Updates already applied for user.");
+                    Logger.Log(Logger.Level.Info, "No Updates or Updates already applied for user.");
                 }
 
                 //Mark the first run for the current user as done.
@@ -121,13 +121,13 @@ namespace Autodesk.AutoCAD.AcSeamless
                             File.SetAttributes(localTaskFile, FileAttributes.Normal);
                         }
                         File.Delete(localTaskFile);
-                        Logger.Log(1, $"Deleted {localTaskFile} due to no task count");
+                        Logger.Log(Logger.Level.Info, $"Deleted {localTaskFile} due to no task count");
                     }
                     else
                     {
                         localTask.Tasks = localTasks.ToArray();
                         SeamlessTasks.Write(localTask, localTaskFile);
-                        Logger.Log(1, $"Removed {nRemovedTask} tasks from {localTaskFile}");
+                        Logger.Log(Logger.Level.Info, $"Removed {nRemovedTask} tasks from {localTaskFile}");
                     }
                 }
 

@@ -65,12 +65,12 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
                 else
                 {
-                    Logger.Log(1, $"[Seamless] {cuixPath} does not exist.");
+                    Logger.Log(Logger.Level.Info, $"[Seamless] {cuixPath} does not exist.");
                 }
             }
             else
             {
-                Logger.Log(1, $"[Seamless] {regPath} does not exist.");
+                Logger.Log(Logger.Level.Info, $"[Seamless] {regPath} does not exist.");
             }
             return null;
         }
@@ -101,7 +101,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         return basePath;
                     }
-                    Logger.Log(1, $"[Seamless] {filePath} does not exist.");
+                    Logger.Log(Logger.Level.Info, $"[Seamless] {filePath} does not exist.");
                 }
 
                 var fileName = defaultFileName + ".cuix";
@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     return fileWithoutPath;
                 }
-                Logger.Log(1, $"[Seamless] {fileWithoutPath} does not exist.");
+                Logger.Log(Logger.Level.Info, $"[Seamless] {fileWithoutPath} does not exist.");
             }
             return null;
         }
@@ -124,7 +124,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 string res = Path.Combine(Utils.GetLocalUpdatePath(), fileName);
                 if (!File.Exists(res))
                 {
-                    Logger.Log(1, $"[Seamless] {res} does not exist.");
+                    Logger.Log(Logger.Level.Info, $"[Seamless] {res} does not exist.");
                 }
                 return res;
             }

@@ -44,7 +44,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             }
             catch (System.Exception e)
             {
-                Logger.Log(1, e.Message);
+                Logger.Log(Logger.Level.Info, e.Message);
                 return CUIXMergeResult.ERROR;
             }            
         }
@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         }
                         else
                         {
-                            Logger.Log(2, string.Format("WS Merge - Workspace {0} not found in target.", wsItem.Name));
+                            Logger.Log(Logger.Level.Verbose, string.Format("WS Merge - Workspace {0} not found in target.", wsItem.Name));
                         }
                     }
                 }
@@ -117,7 +117,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                     var newPanel = panelItem.Clone();
                                     if (this.CUITarget.UIDTable.Contains(panelItem.ElementID))
                                     {
-                                        Logger.Log(2, string.Format("WS Merge - Panel ID {0} already exists!", panelItem.ElementID));
+                                        Logger.Log(Logger.Level.Verbose, string.Format("WS Merge - Panel ID {0} already exists!", panelItem.ElementID));
                                     }
                                     wsTabTgt.Panels.Add(newPanel);
 #pragma warning disable CS8602 // Dereference of a possibly null reference.
@@ -126,12 +126,12 @@ namespace Autodesk.AutoCAD.AcSeamless
 #pragma warning restore CS8602 // Dereference of a possibly null reference.
                                         newPanel.ElementID = panelItem.ElementID;
                                     }
-                                    Logger.Log(2, string.Format("WS Merge - Panel {0} added to {1}.", panelItem.PanelId, wsTab.ElementID));
+                                    Logger.Log(Logger.Level.Verbose, string.Format("WS Merge - Panel {0} added to {1}.", panelItem.PanelId, wsTab.ElementID));
                                     this.UpdateParentRevision(newPanel, updateVersion);
                                 }
                                 else
                                 {
-                                    Logger.Log(2, string.Format("WS Merge - Panel ID {0} not found.", panelItem.PanelId));
+                                    Logger.Log(Logger.Level.Verbose, string.Format("WS Merge - Panel ID {0} not found.", panelItem.PanelId));
                                 }
                             }
                         }
